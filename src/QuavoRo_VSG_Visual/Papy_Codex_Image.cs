@@ -177,6 +177,8 @@ namespace ObleTix
                 UpdateEmptyBookWelcome(codexRoot);
                 UpdateQuestLanguageTest0001(codexRoot);
                 UpdateObjectiveIcon(codexRoot);
+                DumpGuidanceCodexRuntime(codexRoot);
+                TrackLiveSelectedGuidance(codexRoot);
 
                 return;
             }
@@ -3678,6 +3680,17 @@ namespace ObleTix
                             GetCreatureTrophySprite(
                                 currentVsgCreature);
                     }
+                }
+
+                if (sprite == null)
+                {
+                    string matchedItemName;
+
+                    TryFindObjectiveItemSprite(
+                        ExtractObjectiveText(
+                            currentText),
+                        out sprite,
+                        out matchedItemName);
                 }
 
                 if (sprite == null)

@@ -1,13 +1,16 @@
 // Ce que l'hote fait autour du plug-in, pour les tests : la scene, le
 // plug-in ajoute a un GameObject, le joueur, les frames et le journal.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using ObleTix;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using ValheimServerGuide.Config;
+using ValheimServerGuide.Display;
 using Xunit;
 
 // Les tests partagent l'etat statique de l'hote.
@@ -46,6 +49,16 @@ namespace QuavoRo_VSG_Visual.Tests
             get { return GameObject.Find("QuavoRo_QuestLanguage_Popup"); }
         }
 
+        public TextMeshProUGUI Title
+        {
+            get { return GameObject.Find("VSG_TitleText").GetComponent<TextMeshProUGUI>(); }
+        }
+
+        public TextMeshProUGUI Body
+        {
+            get { return GameObject.Find("VSG_BodyContent").GetComponent<TextMeshProUGUI>(); }
+        }
+
         public static GuidanceConfig LoadGuidance()
         {
             return JsonConvert.DeserializeObject<GuidanceConfig>(
@@ -72,9 +85,37 @@ namespace QuavoRo_VSG_Visual.Tests
         public void Choose(string language)
         {
             Spawn();
-            Run(1.6f);
+            Run(2f);
             GameObject.Find("QuavoRo_Language_" + language.ToUpperInvariant())
                 .GetComponent<Button>().onClick.Invoke();
+        }
+
+        public GuidanceCodex OpenCodex(List<GuidanceEntry> revealed)
+        {
+            GuidanceCodex codex = new GameObject("VSG_Guide").AddComponent<GuidanceCodex>();
+            codex.Open(revealed);
+            return codex;
+        }
+
+        public Sprite AddItem(string prefabName, string localizedName)
+        {
+            if (ObjectDB.instance == null)
+            {
+                new GameObject("ObjectDB").AddComponent<ObjectDB>();
+            }
+
+            GameObject prefab = new GameObject(prefabName);
+            ItemDrop drop = prefab.AddComponent<ItemDrop>();
+            Sprite icon = Sprite.Create(
+                new Texture2D(64, 64, TextureFormat.RGBA32, false),
+                new Rect(0f, 0f, 64f, 64f),
+                new Vector2(0.5f, 0.5f),
+                100f);
+            drop.m_itemData.m_shared.m_name = "$item_" + prefabName;
+            drop.m_itemData.m_shared.m_icons = new[] { icon };
+            ObjectDB.instance.m_items.Add(prefab);
+            Localization.instance.AddWord("item_" + prefabName, localizedName);
+            return icon;
         }
 
         public int Count(string logText)

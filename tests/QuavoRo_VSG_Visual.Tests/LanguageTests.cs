@@ -13,7 +13,7 @@ namespace QuavoRo_VSG_Visual.Tests
             using (HostSession host = new HostSession())
             {
                 host.Spawn();
-                host.Run(1.6f);
+                host.Run(2f);
 
                 Assert.NotNull(host.Popup);
                 Assert.NotNull(GameObject.Find("QuavoRo_Language_Artwork"));
@@ -43,7 +43,7 @@ namespace QuavoRo_VSG_Visual.Tests
                 Assert.Null(host.Popup);
 
                 player.m_canMove = true;
-                host.Run(1.6f);
+                host.Run(2f);
                 Assert.NotNull(host.Popup);
 
                 Object.Destroy(player.gameObject);
@@ -87,7 +87,7 @@ namespace QuavoRo_VSG_Visual.Tests
             {
                 PlayerPrefs.SetString("QuavoRo.QuestLanguage.77", "de");
                 host.Spawn(77);
-                host.Run(1.6f);
+                host.Run(2f);
 
                 Assert.NotNull(host.Popup);
             }
