@@ -3196,7 +3196,7 @@ namespace ObleTix
                         summary,
                         flags);
 
-                    System.Collections.IList steps2 =
+                    System.Collections.IList runtimeSteps =
                         ReadMemberValue(
                             selected,
                             entryType,
@@ -3259,13 +3259,13 @@ namespace ObleTix
                     }
 
                     if (
-                        steps2 != null
+                        runtimeSteps != null
                         && stepIndex >= 0
-                        && stepIndex < steps2.Count
-                        && steps2[stepIndex] != null)
+                        && stepIndex < runtimeSteps.Count
+                        && runtimeSteps[stepIndex] != null)
                     {
                         object runtimeStep =
-                            steps2[stepIndex];
+                            runtimeSteps[stepIndex];
 
                         Type stepType =
                             runtimeStep.GetType();
