@@ -15,7 +15,7 @@ using ValheimServerGuide.Config;
 
 namespace ObleTix
 {
-    [BepInPlugin("renbenor.quavoro.vsgvisual", "QuavoRo VSG Visual", "0.3.7")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("com.valheimserverguide")]
     public class Plugin : BaseUnityPlugin
     {
